@@ -103,7 +103,6 @@ namespace System.Management
             o["Name"] = name;
             o["PNPDeviceID"] = pnpId;
             o["ConfigManagerErrorCode"] = error;
-            o["Status"] = error == 0 ? "OK" : "Error";
             return o;
         }
 
