@@ -176,7 +176,7 @@ namespace FtdiDriverSetup
                     else if (HasError(mid))
                     {
                         Log("新版驱动未能正常工作，开始自动回退到兼容驱动...", "WARN");
-                        var r = MessageBox.Show(
+                        MessageBox.Show(
                             "检测到设备仍异常（黄叹号或无法启动）。\n\n" +
                             "将自动：\n" +
                             "1. 卸载当前 FTDI 驱动\n" +
