@@ -424,7 +424,7 @@ namespace FtdiDriverSetup
         private void DeviceRescan()
         {
             Log("正在重新扫描即插即用设备...", "INFO");
-            var pnp = System.IO.Path.Combine(Environment.SystemDirectory, "pnputil.exe");
+            var pnp = Path.Combine(Environment.SystemDirectory, "pnputil.exe");
             RunCapture(pnp, "/scan-devices");
             System.Threading.Thread.Sleep(2000);
         }
@@ -432,7 +432,7 @@ namespace FtdiDriverSetup
         private void RestartFtdiDevices(List<FtdiDevice> devices)
         {
             if (devices == null) return;
-            var pnp = System.IO.Path.Combine(Environment.SystemDirectory, "pnputil.exe");
+            var pnp = Path.Combine(Environment.SystemDirectory, "pnputil.exe");
             foreach (var d in devices)
             {
                 if (!string.IsNullOrEmpty(d.InstanceId))
@@ -452,7 +452,7 @@ namespace FtdiDriverSetup
         private void RemoveFtdiDriverPackages()
         {
             Log("正在卸载已安装的 FTDI 驱动包...", "INFO");
-            var pnp = System.IO.Path.Combine(Environment.SystemDirectory, "pnputil.exe");
+            var pnp = Path.Combine(Environment.SystemDirectory, "pnputil.exe");
 
             // 新版 pnputil 枚举驱动：/enum-drivers
             string outText = RunCapture(pnp, "/enum-drivers");
@@ -528,7 +528,7 @@ namespace FtdiDriverSetup
                 return;
             }
             Log("开始安装兼容驱动 DrvWin2KXP_Win7 (2.08.14)...", "INFO");
-            var pnp = System.IO.Path.Combine(Environment.SystemDirectory, "pnputil.exe");
+            var pnp = Path.Combine(Environment.SystemDirectory, "pnputil.exe");
 
             // 先 /add-driver /install，失败时再用旧写法 -i -a 兜底（Win7/8 常用）
             var out1 = RunCapture(pnp, "/add-driver \"" + busInf + "\" /install");
