@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Management;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace FtdiDriverSetup
@@ -154,7 +156,7 @@ namespace FtdiDriverSetup
                     InstallCdmSetup();
                     DeviceRescan();
                     RestartFtdiDevices(GetFtdiDevices());
-                    System.Threading.Thread.Sleep(2000);
+                    Thread.Sleep(2000);
 
                     var mid = GetFtdiDevices();
                     ShowDeviceSummary(mid);
@@ -426,7 +428,7 @@ namespace FtdiDriverSetup
             Log("正在重新扫描即插即用设备...", "INFO");
             var pnp = Path.Combine(Environment.SystemDirectory, "pnputil.exe");
             RunCapture(pnp, "/scan-devices");
-            System.Threading.Thread.Sleep(2000);
+            Thread.Sleep(2000);
         }
 
         private void RestartFtdiDevices(List<FtdiDevice> devices)
@@ -441,7 +443,7 @@ namespace FtdiDriverSetup
                     RunCapture(pnp, "/restart-device \"" + d.InstanceId + "\"");
                 }
             }
-            System.Threading.Thread.Sleep(2000);
+            Thread.Sleep(2000);
         }
 
         // ---------------------------------------------------------------
@@ -462,21 +464,21 @@ namespace FtdiDriverSetup
             }
 
             // 按 Published Name 分段解析，匹配 FTDI / ftdibus / ftdiport
-            var blocks = System.Text.RegularExpressions.Regex.Split(outText, "(?=Published Name\\s*:)");
+            var blocks = Regex.Split(outText, "(?=Published Name\\s*:)");
             int removed = 0;
             foreach (var block in blocks)
             {
                 if (block.IndexOf("Published Name", StringComparison.OrdinalIgnoreCase) < 0) continue;
 
                 bool isFtdi =
-                    System.Text.RegularExpressions.Regex.IsMatch(block, "Provider Name\\s*:\\s*FTDI", System.Text.RegularExpressions.RegexOptions.IgnoreCase) ||
-                    System.Text.RegularExpressions.Regex.IsMatch(block, "Original Name\\s*:\\s*ftdi(bus|port)\\.inf", System.Text.RegularExpressions.RegexOptions.IgnoreCase) ||
-                    System.Text.RegularExpressions.Regex.IsMatch(block, "ftdibus\\.inf|ftdiport\\.inf", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    Regex.IsMatch(block, "Provider Name\\s*:\\s*FTDI", RegexOptions.IgnoreCase) ||
+                    Regex.IsMatch(block, "Original Name\\s*:\\s*ftdi(bus|port)\\.inf", RegexOptions.IgnoreCase) ||
+                    Regex.IsMatch(block, "ftdibus\\.inf|ftdiport\\.inf", RegexOptions.IgnoreCase);
 
                 if (!isFtdi) continue;
 
-                var m = System.Text.RegularExpressions.Regex.Match(block,
-                    "Published Name\\s*:\\s*(oem\\d+\\.inf)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                var m = Regex.Match(block,
+                    "Published Name\\s*:\\s*(oem\\d+\\.inf)", RegexOptions.IgnoreCase);
                 if (m.Success)
                 {
                     string oem = m.Groups[1].Value;
@@ -500,7 +502,7 @@ namespace FtdiDriverSetup
                     RunCapture(pnp, "/remove-device \"" + d.InstanceId + "\"");
                 }
             }
-            System.Threading.Thread.Sleep(1000);
+            Thread.Sleep(1000);
         }
 
         // ---------------------------------------------------------------
@@ -515,7 +517,7 @@ namespace FtdiDriverSetup
             }
             Log("开始安装 CDM2123620（新版官方驱动）...", "INFO");
             RunWait(cdmExe, "/S", true);
-            System.Threading.Thread.Sleep(3000);
+            Thread.Sleep(3000);
         }
 
         private void InstallLegacyInf()
@@ -546,7 +548,7 @@ namespace FtdiDriverSetup
                 var out2b = RunCapture(pnp, "-i -a \"" + portInf + "\"");
                 Log("  " + out2b.Replace("\r", " ").Replace("\n", " ").Trim(), "INFO");
             }
-            System.Threading.Thread.Sleep(3000);
+            Thread.Sleep(3000);
         }
 
         private void WaitUserReplug()
@@ -562,7 +564,7 @@ namespace FtdiDriverSetup
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Information);
 
-            System.Threading.Thread.Sleep(2000);
+            Thread.Sleep(2000);
             DeviceRescan();
         }
     }
